@@ -246,7 +246,7 @@ namespace ObleVel
             }
         }
 
-        public int CountSubscriptions(Guid? serial)
+        public int CountSubscriptions(Guid? serial = null)
         {
             if (SandboxMode)
             {
@@ -282,7 +282,7 @@ namespace ObleVel
             }
         }
 
-        public void GetSubscriptionList(Guid serial, int? page)
+        public void GetSubscriptionList(Guid serial, int? page = null)
         {
             if (SandboxMode)
             {
@@ -319,7 +319,7 @@ namespace ObleVel
             }
         }
 
-        public void GetProductList(int? page)
+        public void GetProductList(int? page = null)
         {
             if (SandboxMode)
             {

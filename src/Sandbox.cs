@@ -1024,3 +1024,17 @@ public class Sandbox : RequestBroker
     }
     
 }
+
+/// <summary>
+/// The Sandbox's name for whether a key is current; it prints as a CurrentView.
+/// </summary>
+public class CurrentKey : CurrentView
+{
+}
+
+/// <summary>
+/// The Sandbox's name for a key's expiry; it prints as an ExpiryView.
+/// </summary>
+public class Expiry : ExpiryView
+{
+}

@@ -1,0 +1,178 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using KeyServerApi;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+// The Sandbox keeps its data in statics and the tests read the console, so they run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace ObleVel.Tests
+{
+	/// <summary>
+	/// Each menu job in Sandbox mode, through the broker as Program joins it to Program.SRequests.
+	/// </summary>
+	public class SandboxTests : IDisposable
+	{
+		private readonly Sandbox sandbox = new() { RequestCap = 60, SandboxMode = true };
+		private readonly RequestBroker broker;
+		private readonly StringWriter output = new();
+		private readonly TextWriter console = Console.Out;
+
+		public SandboxTests()
+		{
+			Program.SRequests = sandbox;
+			broker = sandbox;
+			Console.SetOut(output);
+		}
+
+		public void Dispose()
+		{
+			Console.SetOut(console);
+			sandbox.Dispose();
+		}
+
+		private string Printed(Action request)
+		{
+			output.GetStringBuilder().Clear();
+			request();
+			return output.ToString();
+		}
+
+		private Guid Product(string name)
+		{
+			return Guid.Parse(Regex.Match(Printed(() => broker.GetProductList()), $@"Product: {name}\r?\nSerial: (\S+)").Groups[1].Value);
+		}
+
+		private List<Guid> Keys(Guid product)
+		{
+			return Regex.Matches(Printed(() => broker.GetProduct(product)), @"Key Serial: (\S+)").Select(m => Guid.Parse(m.Groups[1].Value)).ToList();
+		}
+
+		[Fact]
+		public void ListProductsPrintsEachMovieNumbered()
+		{
+			Assert.Equal(3, broker.CountProducts());
+			Assert.Matches(@"<1>\s+Product: Pulp Fiction[\s\S]*<2>\s+Product: Titanic[\s\S]*<3>\s+Product: Ghostbusters", Printed(() => broker.GetProductList()));
+		}
+
+		[Fact]
+		public void ListSubscriptionsCountsAndPrintsAProductsSubscriptions()
+		{
+			Guid pulpFiction = Product("Pulp Fiction");
+			Assert.Equal(5, broker.CountSubscriptions());
+			Assert.Equal(2, broker.CountSubscriptions(pulpFiction));
+			string list = Printed(() => broker.GetSubscriptionList(pulpFiction));
+			Assert.Contains("Subscription: Mary-Jane Grasser", list);
+			Assert.Contains("Subscription: Johnny Walken", list);
+			Assert.Equal(-1, broker.CountSubscriptions(Guid.NewGuid()));
+		}
+
+		[Fact]
+		public void FindProductShowsWhoSubscribedWithTheirKeys()
+		{
+			Guid titanic = Product("Titanic");
+			string found = Printed(() => Assert.True(broker.GetProduct(titanic)));
+			Assert.Contains("Subscription: Jim Knoxville", found);
+			Assert.Equal(2, Regex.Matches(found, "Key Serial:").Count);
+			Assert.Contains("No Product Found", Printed(() => Assert.False(broker.GetProduct(Guid.NewGuid()))));
+		}
+
+		[Fact]
+		public void FindSubscriptionThroughAnyOfItsKeys()
+		{
+			Guid key = Keys(Product("Titanic"))[1];
+			Assert.Contains("Subscription: Jim Knoxville", Printed(() => Assert.True(broker.GetSubscription(key))));
+			Assert.Equal("Jim Knoxville", broker.GetSubscriptionResult(key).Item2.Name);
+			Assert.Contains("No Subscription Found", Printed(() => Assert.False(broker.GetSubscriptionResult(Guid.NewGuid()).Item1)));
+		}
+
+		[Fact]
+		public void FindKeyPrintsIt()
+		{
+			Guid key = Keys(Product("Titanic"))[1];
+			Assert.Matches($@"Key Serial: {key}\r?\nCurrent: False", Printed(() => broker.GetKey(key)));
+			Assert.Contains("No Key Found", Printed(() => broker.GetKey(Guid.NewGuid())));
+		}
+
+		[Fact]
+		public void CreateProductWithABlankNameNamesItBySerial()
+		{
+			string created = Printed(() => broker.CreateProduct(new ProductCreateModify { Name = " ", Custom = JObject.Parse("{\"rating\": 5}") }));
+			Match product = Regex.Match(created, @"Product: (\S+)\r?\nSerial: (\S+)");
+			Assert.Equal(product.Groups[2].Value, product.Groups[1].Value);
+			Assert.Contains("\"rating\": 5", created);
+			Assert.Equal(4, broker.CountProducts());
+		}
+
+		[Fact]
+		public void UpdateProductChangesNameAndCustomJson()
+		{
+			Guid ghostbusters = Product("Ghostbusters");
+			Assert.Contains(RequestBroker.Modified, Printed(() => broker.UpdateProduct(new ProductCreateModify { Serial = ghostbusters, Name = "Ghostbusters II", Custom = JObject.Parse("{\"sequel\": true}") })));
+			string found = Printed(() => broker.GetProduct(ghostbusters));
+			Assert.Contains("Product: Ghostbusters II", found);
+			Assert.Contains("\"sequel\": true", found);
+		}
+
+		[Fact]
+		public void DeleteProductRemovesIt()
+		{
+			Guid titanic = Product("Titanic");
+			broker.DeleteProduct(titanic);
+			Assert.False(broker.GetProduct(titanic));
+			Assert.Equal(2, broker.CountProducts());
+		}
+
+		[Fact]
+		public void DeleteSubscriptionThroughAKeySerial()
+		{
+			Guid pulpFiction = Product("Pulp Fiction");
+			Guid key = Keys(pulpFiction)[0];
+			Assert.Contains(RequestBroker.Deleted, Printed(() => broker.DeleteSubscription(key)));
+			Assert.Equal(1, broker.CountSubscriptions(pulpFiction));
+			Assert.False(broker.GetSubscription(key));
+		}
+
+		[Fact]
+		public void DeleteKeyLeavesItsSubscription()
+		{
+			List<Guid> keys = Keys(Product("Titanic"));
+			Assert.Contains(RequestBroker.Deleted, Printed(() => broker.DeleteKey(keys[0])));
+			Assert.Contains("No Key Found", Printed(() => broker.GetKey(keys[0])));
+			Assert.True(broker.GetSubscription(keys[1]));
+		}
+
+		[Fact]
+		public void DisableEndsACurrentKeyOnce()
+		{
+			Guid key = Keys(Product("Pulp Fiction"))[1];
+			Assert.Contains(RequestBroker.Disabled, Printed(() => broker.Disable(key)));
+			Assert.Contains("Current: False", Printed(() => broker.GetCurrent(key)));
+			Assert.Contains(RequestBroker.NotModified, Printed(() => broker.Disable(key)));
+		}
+
+		[Fact]
+		public void CurrentExpiryAndCustomOfAKey()
+		{
+			Guid key = Keys(Product("Titanic"))[0];
+			Assert.Contains("Current: True", Printed(() => broker.GetCurrent(key)));
+			TimeSpan left = TimeSpan.Parse(Regex.Match(Printed(() => broker.GetExpiry(key)), @"Time Left: (\S+)").Groups[1].Value);
+			Assert.InRange(left, TimeSpan.FromHours(23), TimeSpan.FromDays(1));
+			Assert.Contains("\"Favorite\": true", Printed(() => broker.GetCustom(key)));
+			Assert.Contains("No Key Found", Printed(() => broker.GetExpiry(Guid.NewGuid())));
+		}
+
+		[Fact]
+		public void RequestCapRefusesTheRequestPastIt()
+		{
+			sandbox.RequestCap = 2;
+			Assert.Equal(3, broker.CountProducts());
+			Assert.Equal(3, broker.CountProducts());
+			Assert.Contains("Wait a little while", Printed(() => Assert.Equal(-1, broker.CountProducts())));
+		}
+	}
+}
