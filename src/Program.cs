@@ -350,7 +350,7 @@ namespace ObleVel
                                         Tip($"Action: auto-selected {previous.Item2.Action} for the example.");
                                         Tip($"Callback On Modify: auto-selected {previous.Item2.CallbackOnModify.ToString().ToUpper(CultureInfo.InvariantCulture)} for the example.");
                                         if (previous.Item2.Custom != null) { Tip($"{ConsoleTools.CustomJson} auto-selected {previous.Item2.Custom} for the example."); }
-                                        if (previous.Item2.CallbackUrl != null) { Tip($"{ConsoleTools.CustomJson} auto-selected {previous.Item2.CallbackUrl} for the example."); }
+                                        if (previous.Item2.CallbackUrl != null) { Tip($"Callback Url: auto-selected {previous.Item2.CallbackUrl} for the example."); }
                                         Requests.UpdateSubscription(subscription);
                                     }
                                     else
@@ -380,11 +380,10 @@ namespace ObleVel
                                     if (Requests.SandboxMode)
                                     {
                                         // In sandbox mode frequency and action are fixed to fixed
-                                        // list entries, and the request goes through
-                                        // UpdateSubscription, not CreateSubscription.
+                                        // list entries.
                                         SubscriptionCreateModify subscription = new() { Key = Requests.ApiKey, Serial = sPSerial, Action = ConsoleTools.Actions[1], Frequency = ConsoleTools.Frequencies[5], CallbackOnModify = ConsoleTools.NullableBolean[OptionLoop(BuildMenu(ConsoleTools.BinaryOptions, $"Callback An Address When Modified", false, false), 3)], CallbackUrl = GetUrl(), StartFrom = ParseAndGetDateTime(), Name = GetName(), Custom = GetJson() };
                                         Tip($"Frequency: auto-selected {subscription.Frequency} for the example.");
-                                        Tip($"Action: auto-selected {subscription.Action} for the example."); Requests.UpdateSubscription(subscription);
+                                        Tip($"Action: auto-selected {subscription.Action} for the example."); Requests.CreateSubscription(subscription);
 
                                     }
                                     else

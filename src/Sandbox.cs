@@ -309,7 +309,8 @@ public class Sandbox : RequestBroker
                 Updated = null,
                 CallbackOnModify = false,
                 Current = true,
-                Commenced = DateTimeOffset.ParseExact(subscriptionCreateModify.StartFrom, "yyyy-MM-dd'T'HH:mm:ssK",
+                // A blank start date means now.
+                Commenced = DateTimeOffset.ParseExact(subscriptionCreateModify.StartFrom ?? ConsoleTools.DateTimeString(), "yyyy-MM-dd'T'HH:mm:ssK",
                     System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None)
             };
 
@@ -421,15 +422,17 @@ public class Sandbox : RequestBroker
                         }
                     }
 
-                    // containsKey is never reset, so after the first match every following
-                    // subscription is also chosen and printed. updateSubscription then ends up as
-                    // the last subscription in the database.
+                    // The search stops at the first match, so only the subscription that owns
+                    // the key is chosen and printed.
                     if (containsKey)
                     {
                         updateSubscription = s;
                         ConsoleTools.PrintSubscriptionView(null, s, true);
+                        break;
                     }
                 }
+
+                if (containsKey) break;
             }
 
             if (!containsKey)
@@ -656,8 +659,8 @@ public class Sandbox : RequestBroker
     {
         if (PermitRequest())
         {
-            // Unlike UpdateSubscription, this returns on the first match, so the leak of
-            // containsKey into later subscriptions does not arise.
+            // Like UpdateSubscription, this stops at the first match, so containsKey does not
+            // leak into later subscriptions.
             bool containsKey = false;
             foreach (var p in db)
             {
@@ -898,8 +901,8 @@ public class Sandbox : RequestBroker
                         }
                     }
 
-                    // containsKey also stays true across products, but the break exits only this
-                    // product's loop. For a missing serial it stays false and nothing is removed.
+                    // The break exits this product's loop, and the outer loop ends after it too.
+                    // For a missing serial containsKey stays false and nothing is removed.
                     if (containsKey)
                     {
                         // Deleting a key leaves its subscription in place, even when that leaves
@@ -916,6 +919,8 @@ public class Sandbox : RequestBroker
                         break;
                     }
                 }
+
+                if (containsKey) break;
             }
 
             if (!containsKey)
@@ -981,12 +986,12 @@ public class Sandbox : RequestBroker
                                 kv.Current = true;
                                  
                                 // The remaining interval is one day minus the time elapsed since
-                                // dateNow minus one day. Once more than a day has passed since
-                                // construction this difference exceeds a day and the interval goes
-                                // to zero or below, which Timer rejects. For example, twelve hours
-                                // after construction the difference is 36 hours and the interval
-                                // is minus twelve hours.
-                                TimeSpan difference = DateTimeOffset.Now - dateNow.AddDays(-1);
+                                // dateNow, so the timer runs out a day after dateNow. Once a day
+                                // has passed since construction the interval goes to zero or
+                                // below, which Timer rejects. For example, twelve hours after
+                                // construction the difference is 12 hours and the interval is
+                                // twelve hours.
+                                TimeSpan difference = DateTimeOffset.Now - dateNow;
 
                                 if (VirtualTimers.ContainsKey(kv.Serial))
                                 {

@@ -1,3 +1,4 @@
+using System.Text.RegularExpressions;
 using Xunit;
 
 namespace ObleVel.Tests
@@ -27,6 +28,37 @@ namespace ObleVel.Tests
 			quit.Type("0", "Enter Option:");
 			quit.Type("0", "<3> Quit");
 			Assert.Equal(0, quit.Exit("3"));
+		}
+
+		[Fact]
+		public void SandboxCreateSubscriptionWithBlankFieldsThenUpdateIt()
+		{
+			using var run = new ProgramSession();
+			run.WaitFor("<2> QUIT");
+			run.Type("0", "Enter Option:");
+			run.Type("0", "<3> Quit");
+			string titanic = Regex.Match(run.Type("0", "Enter Option:"), @"Product: Titanic\r?\nSerial: (\S+)").Groups[1].Value;
+			run.Type("2", "<3> Quit");
+			run.Type("1", "Product Serial:");
+			run.Type(titanic, "Callback An Address When Modified");
+			run.Type("0", "Url:");
+			run.Type("https://example.com/hook", "Start Date:");
+			run.Type("", "Name:");
+			run.Type("", "Custom Json:");
+			string created = run.Type("", "Enter Option:");
+			string key = Regex.Match(created, @"Key Serial: (\S+)").Groups[1].Value;
+			Assert.Matches($@"Current: True\r?\nName: {key}", created);
+
+			run.Type("3", "<3> Quit");
+			run.Type("1", "Subscription Serial:");
+			run.Type(key, "Name:");
+			string updated = run.Type("Rose", "Enter Option:");
+			Assert.Contains("Callback Url: auto-selected https://example.com/hook", updated);
+			Assert.Contains(RequestBroker.Modified, updated);
+			run.Type("1", "<4> Quit");
+			run.Type("1", "Subscription Serial:");
+			Assert.Contains("Subscription: Rose", run.Type(key, "Enter Option:"));
+			Assert.Equal(0, run.Exit("10"));
 		}
 	}
 }

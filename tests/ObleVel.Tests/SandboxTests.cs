@@ -109,6 +109,32 @@ namespace ObleVel.Tests
 		}
 
 		[Fact]
+		public void CreateSubscriptionWithEveryFieldThenFindItByItsKey()
+		{
+			string created = Printed(() => broker.CreateSubscription(new SubscriptionCreateModify
+			{
+				Serial = Product("Titanic"), Name = "Rose", Action = ConsoleTools.Actions[1], Frequency = ConsoleTools.Frequencies[5],
+				CallbackUrl = new Uri("https://example.com/hook"), StartFrom = "2026-01-02T03:04:05+00:00", Custom = JObject.Parse("{\"seat\": 7}")
+			}));
+			Guid key = Guid.Parse(Regex.Match(created, @"Key Serial: (\S+)").Groups[1].Value);
+			string found = Printed(() => broker.GetSubscription(key));
+			Assert.Contains("Subscription: Rose", found);
+			Assert.Contains("Commenced: 2026-01-02T03:04:05+00:00", found);
+			Assert.Contains("Callback Url: https://example.com/hook", found);
+			Assert.Contains("\"seat\": 7", found);
+		}
+
+		[Fact]
+		public void UpdateSubscriptionRenamesOnlyTheKeysSubscription()
+		{
+			Guid key = Keys(Product("Titanic"))[0];
+			string updated = Printed(() => broker.UpdateSubscription(new SubscriptionCreateModify { Serial = key, Name = "Rose" }));
+			Assert.Single(Regex.Matches(updated, "Subscription:"));
+			Assert.Contains("Subscription: Rose", Printed(() => broker.GetSubscription(key)));
+			Assert.Contains("Subscription: Jim Knoxville", Printed(() => broker.GetProduct(Product("Ghostbusters"))));
+		}
+
+		[Fact]
 		public void UpdateProductChangesNameAndCustomJson()
 		{
 			Guid ghostbusters = Product("Ghostbusters");
@@ -138,21 +164,27 @@ namespace ObleVel.Tests
 		}
 
 		[Fact]
-		public void DeleteKeyLeavesItsSubscription()
+		public void DeleteKeyLeavesItsSubscriptionAndReportsOnlyTheDelete()
 		{
-			List<Guid> keys = Keys(Product("Titanic"));
-			Assert.Contains(RequestBroker.Deleted, Printed(() => broker.DeleteKey(keys[0])));
+			Guid pulpFiction = Product("Pulp Fiction");
+			List<Guid> keys = Keys(pulpFiction);
+			string deleted = Printed(() => broker.DeleteKey(keys[0]));
+			Assert.Contains(RequestBroker.Deleted, deleted);
+			Assert.DoesNotContain(RequestBroker.OperationMayHaveFailed, deleted);
 			Assert.Contains("No Key Found", Printed(() => broker.GetKey(keys[0])));
-			Assert.True(broker.GetSubscription(keys[1]));
+			Assert.Equal(2, broker.CountSubscriptions(pulpFiction));
 		}
 
 		[Fact]
-		public void DisableEndsACurrentKeyOnce()
+		public void DisableAndEnableAKeyOnce()
 		{
 			Guid key = Keys(Product("Pulp Fiction"))[1];
 			Assert.Contains(RequestBroker.Disabled, Printed(() => broker.Disable(key)));
 			Assert.Contains("Current: False", Printed(() => broker.GetCurrent(key)));
 			Assert.Contains(RequestBroker.NotModified, Printed(() => broker.Disable(key)));
+			Assert.Contains(RequestBroker.Enabled, Printed(() => broker.Enable(key)));
+			Assert.Contains("Current: True", Printed(() => broker.GetCurrent(key)));
+			Assert.Contains(RequestBroker.NotModified, Printed(() => broker.Enable(key)));
 		}
 
 		[Fact]
