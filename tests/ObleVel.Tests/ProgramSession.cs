@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Text;
@@ -16,7 +15,7 @@ namespace ObleVel.Tests
 		private readonly StringBuilder printed = new();
 		private int read;
 
-		public ProgramSession(IDictionary<string, string>? environment = null)
+		public ProgramSession()
 		{
 			var info = new ProcessStartInfo("dotnet")
 			{
@@ -26,10 +25,6 @@ namespace ObleVel.Tests
 			};
 			info.ArgumentList.Add("exec");
 			info.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "ObleVel.dll"));
-			foreach (KeyValuePair<string, string> setting in environment ?? new Dictionary<string, string>())
-			{
-				info.Environment[setting.Key] = setting.Value;
-			}
 
 			process = new Process { StartInfo = info };
 			process.OutputDataReceived += (sender, e) => { lock (printed) { printed.AppendLine(e.Data); } };

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using KeyServerApi;
@@ -15,36 +14,18 @@ namespace ObleVel.Tests
 	/// <summary>
 	/// Each menu job in Sandbox mode, through the broker as Program joins it to Program.SRequests.
 	/// </summary>
-	public class SandboxTests : IDisposable
+	public class SandboxTests : BrokerTest
 	{
-		private readonly Sandbox sandbox = new() { RequestCap = 60, SandboxMode = true };
-		private readonly RequestBroker broker;
-		private readonly StringWriter output = new();
-		private readonly TextWriter console = Console.Out;
+		private readonly Sandbox sandbox;
 
-		public SandboxTests()
+		public SandboxTests() : base(Program.SRequests = new Sandbox { RequestCap = 60, SandboxMode = true })
 		{
-			Program.SRequests = sandbox;
-			broker = sandbox;
-			Console.SetOut(output);
-		}
-
-		public void Dispose()
-		{
-			Console.SetOut(console);
-			sandbox.Dispose();
-		}
-
-		private string Printed(Action request)
-		{
-			output.GetStringBuilder().Clear();
-			request();
-			return output.ToString();
+			sandbox = Program.SRequests;
 		}
 
 		private Guid Product(string name)
 		{
-			return Guid.Parse(Regex.Match(Printed(() => broker.GetProductList()), $@"Product: {name}\r?\nSerial: (\S+)").Groups[1].Value);
+			return Serial(Printed(() => broker.GetProductList()), $@"Product: {name}\r?\nSerial:");
 		}
 
 		private List<Guid> Keys(Guid product)
@@ -116,7 +97,7 @@ namespace ObleVel.Tests
 				Serial = Product("Titanic"), Name = "Rose", Action = ConsoleTools.Actions[1], Frequency = ConsoleTools.Frequencies[5],
 				CallbackUrl = new Uri("https://example.com/hook"), StartFrom = "2026-01-02T03:04:05+00:00", Custom = JObject.Parse("{\"seat\": 7}")
 			}));
-			Guid key = Guid.Parse(Regex.Match(created, @"Key Serial: (\S+)").Groups[1].Value);
+			Guid key = Serial(created, "Key Serial:");
 			string found = Printed(() => broker.GetSubscription(key));
 			Assert.Contains("Subscription: Rose", found);
 			Assert.Contains("Commenced: 2026-01-02T03:04:05+00:00", found);
