@@ -23,16 +23,16 @@ namespace ObleVel.Tests
 			listener.Start();
 			int port = ((IPEndPoint)listener.LocalEndpoint).Port;
 			listener.Stop();
-			Url = $"http://127.0.0.1:{port}";
+			string url = $"http://127.0.0.1:{port}";
 
 			string dll = typeof(KeyServerFixture).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().Single(a => a.Key == "KeyServer").Value!;
 			var info = new ProcessStartInfo("dotnet") { UseShellExecute = false };
-			foreach (string argument in new[] { "exec", dll, "--urls", Url, "--Logging:LogLevel:Default", "Warning" })
+			foreach (string argument in new[] { "exec", dll, "--urls", url, "--Logging:LogLevel:Default", "Warning" })
 			{
 				info.ArgumentList.Add(argument);
 			}
 			server = Process.Start(info)!;
-			Environment.SetEnvironmentVariable(ApiClientBase.BaseUrlSetting, Url);
+			Environment.SetEnvironmentVariable(ApiClientBase.BaseUrlSetting, url);
 
 			DateTime deadline = DateTime.Now.AddSeconds(30);
 			while (true)
@@ -49,8 +49,6 @@ namespace ObleVel.Tests
 				}
 			}
 		}
-
-		public string Url { get; }
 
 		public void Dispose()
 		{
