@@ -85,6 +85,14 @@ class KeyService
 		return products;
 	}
 
+	/// <summary>
+	/// An account's product, or null when it has none with that serial.
+	/// </summary>
+	private Product? ProductOf(Guid key, Guid serial)
+	{
+		return Products(key).Find(p => p.Serial == serial);
+	}
+
 	public Product CreateProduct(ProductCreateModify body)
 	{
 		var product = new Product { Serial = Guid.NewGuid(), Created = DateTimeOffset.Now, Custom = Json(body.Custom) };
@@ -95,7 +103,7 @@ class KeyService
 
 	public bool? PatchProduct(ProductCreateModify body)
 	{
-		Product? product = Products(body.Key).Find(p => p.Serial == body.Serial);
+		Product? product = ProductOf(body.Key, body.Serial);
 		if (product == null) { return null; }
 		if (!string.IsNullOrWhiteSpace(body.Name)) { product.Name = body.Name; }
 		if (body.Custom != null) { product.Custom = Json(body.Custom); }
@@ -104,7 +112,7 @@ class KeyService
 
 	public Product? FindProduct(FindCredentials body, int? page)
 	{
-		Product? product = Products(body.Key).Find(p => p.Serial == body.Serial);
+		Product? product = ProductOf(body.Key, body.Serial);
 		return product == null ? null : product with { Subscriptions = Page(product.Subscriptions, page) };
 	}
 
@@ -115,7 +123,7 @@ class KeyService
 
 	public Subscription? CreateSubscription(SubscriptionCreateModify body)
 	{
-		Product? product = Products(body.Key).Find(p => p.Serial == body.Serial);
+		Product? product = ProductOf(body.Key, body.Serial);
 		if (product == null) { return null; }
 		DateTimeOffset now = DateTimeOffset.Now;
 		var subscription = new Subscription { Created = now, Commenced = now };
@@ -171,7 +179,7 @@ class KeyService
 
 	public List<Subscription>? ListSubscriptions(FindCredentials body, int? page)
 	{
-		Product? product = Products(body.Key).Find(p => p.Serial == body.Serial);
+		Product? product = ProductOf(body.Key, body.Serial);
 		return product == null ? null : Page(product.Subscriptions, page);
 	}
 
