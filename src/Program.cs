@@ -97,12 +97,12 @@ namespace ObleVel
                         {
                             // A string with no spaces that matched none of the ISO formats is read
                             // as milliseconds since the Unix epoch, so "86400000" becomes
-                            // 1970-01-02T00:00Z. Int32 caps this near 24.8 days past the epoch;
-                            // larger or non-numeric input throws, and the empty catch leaves
-                            // dateValue at its default.
-                            dateValue = new DateTimeOffset(1970, 1, 1, 0, 0, 0, 0, TimeSpan.Zero).AddMilliseconds(Int32.Parse(strDate, CultureInfo.InvariantCulture));
+                            // 1970-01-02T00:00Z. Non-numeric or out-of-range input throws, and the
+                            // catch falls back to ConsoleTools.DateTimeString, as the other parse
+                            // failures below do.
+                            dateValue = new DateTimeOffset(1970, 1, 1, 0, 0, 0, 0, TimeSpan.Zero).AddMilliseconds(Int64.Parse(strDate, CultureInfo.InvariantCulture));
                         }
-                        catch { }
+                        catch { return ConsoleTools.DateTimeString(); }
                     }
                     else if (strDate.Length > 22)
                     {
@@ -182,9 +182,9 @@ namespace ObleVel
             Console.WriteLine($"{pageCount} Pages");
             Console.WriteLine("Select Page:");
             int page;
-            // Page 0 passes this check because only negatives and values above the page count are
-            // rejected; any other unparsable or out-of-range entry falls back to page 1.
-            if (!Int32.TryParse(Console.ReadLine(), out page) || page < 0 || page > pageCount)
+            // Pages are numbered from 1; an unparsable or out-of-range entry, 0 included, falls
+            // back to page 1.
+            if (!Int32.TryParse(Console.ReadLine(), out page) || page < 1 || page > pageCount)
             {
                 Console.WriteLine("Unknown Input: Assuming Page 1...");
                 page = 1;

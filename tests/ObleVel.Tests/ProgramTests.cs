@@ -1,13 +1,33 @@
+using System;
+using System.Globalization;
+using System.IO;
 using System.Text.RegularExpressions;
 using Xunit;
 
 namespace ObleVel.Tests
 {
 	/// <summary>
-	/// The built program, typed into from its start menu.
+	/// The menu's prompts, and the built program typed into from its start menu.
 	/// </summary>
 	public class ProgramTests
 	{
+		[Fact]
+		public void StartDateReadsUnixMillisecondsAndFallsBackToNow()
+		{
+			TextReader input = Console.In;
+			try
+			{
+				Console.SetIn(new StringReader("1700000000000\nnot-a-date\n"));
+				Assert.Equal("2023-11-14T22:13:20+00:00", Program.ParseAndGetDateTime());
+				DateTimeOffset fallback = DateTimeOffset.Parse(Program.ParseAndGetDateTime(), CultureInfo.InvariantCulture);
+				Assert.InRange(fallback, DateTimeOffset.Now.AddMinutes(-1), DateTimeOffset.Now.AddMinutes(1));
+			}
+			finally
+			{
+				Console.SetIn(input);
+			}
+		}
+
 		[Fact]
 		public void SandboxRunFromStartToExit()
 		{
