@@ -24,6 +24,11 @@ namespace ObleVel
 
         int RequestCounter { get; set; }
 
+        /// <summary>
+        /// Held while the counter is raised or cleared, so a tick's reset is not overwritten.
+        /// </summary>
+        private readonly object counterLock = new();
+
         public bool SandboxMode { get; set; }
         public int RequestCap { get; set; }
         public Guid ApiKey { get; set; }
@@ -48,7 +53,7 @@ namespace ObleVel
         /// </summary>
         public bool PermitRequest()
         {
-            RequestCounter++;
+            lock (counterLock) { RequestCounter++; }
             if (RequestCounter == 1)
             {
                 if (timer == null)
@@ -78,7 +83,7 @@ namespace ObleVel
         {
             // Runs on the timer's thread every minute. Clearing the counter reopens the window,
             // and the next request counts as 1 again.
-            RequestCounter = 0;
+            lock (counterLock) { RequestCounter = 0; }
         }
 
         /// <summary>
