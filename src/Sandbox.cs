@@ -195,9 +195,9 @@ public class Sandbox : RequestBroker
     /// <summary>
     /// This is shared by every key timer. On each tick it scans all subscriptions and clears
     /// Current on the last current key of any subscription whose key is more than one day past
-    /// Commenced.
+    /// Commenced, and stops that key's own timer.
     /// </summary>
-    private static void OnTime(Object source, ElapsedEventArgs e)
+    private void OnTime(Object source, ElapsedEventArgs e)
     {
         
         foreach (var p in db)
@@ -228,10 +228,12 @@ public class Sandbox : RequestBroker
 
                         }
                         currentKey.Current = false;
-                        ((System.Timers.Timer)source).Stop();
-                        // This break only leaves the subscription loop of the current product, so
-                        // the scan carries on with the next product.
-                        break;
+                        // The expired key's timer is stopped, not the one that fired, which
+                        // keeps ticking for its own key.
+                        VirtualTimers[currentKey.Serial].Stop();
+                        // The scan goes on with the product's next subscription, so every key
+                        // that is due expires on this tick.
+                        continue;
                     }
                 }
             }
@@ -816,6 +818,8 @@ public class Sandbox : RequestBroker
         if (PermitRequest())
         {
             List<SubscriptionView> toRemove = new();
+            // The subscriptions in toRemove before this index were removed with earlier products.
+            int removed = 0;
             foreach (var p in db)
             {
                 foreach (var s in p.Subscriptions)
@@ -846,12 +850,11 @@ public class Sandbox : RequestBroker
                 }
 
                 // Removal happens after the inner loop because removing from a list while
-                // iterating it with foreach would throw. The outer break stops at the first
-                // product that had matches, so with Guid.Empty, keyless subscriptions in later
-                // products survive.
-                if (toRemove.Count != 0)
+                // iterating it with foreach would throw. A key serial stops the search at its
+                // product; Guid.Empty goes on to the keyless subscriptions of later products.
+                if (toRemove.Count != removed)
                 {
-                    for (int i = 0; i < toRemove.Count; i++)
+                    for (int i = removed; i < toRemove.Count; i++)
                     {
                         if (p.Subscriptions.Remove(toRemove[i]))
                         {
@@ -864,7 +867,8 @@ public class Sandbox : RequestBroker
                         }
                     }
 
-                    break;
+                    removed = toRemove.Count;
+                    if (serial != Guid.Empty) break;
                 }
             }
             if (toRemove.Count == 0)
@@ -980,24 +984,24 @@ public class Sandbox : RequestBroker
                             var kv = sv.Keys.Single(k => k.Serial == serial);
                             // A key is re-enabled only when it commenced no earlier than one day
                             // before the sandbox was constructed, because dateNow is fixed in the
-                            // constructor. Older keys fall through silently, with no message and
-                            // no change.
+                            // constructor. Older keys are left as they are and reported as not
+                            // modified.
                             if(kv.Commenced >= dateNow.AddDays(-1)){
                                 kv.Current = true;
                                  
                                 // The remaining interval is one day minus the time elapsed since
-                                // dateNow, so the timer runs out a day after dateNow. Once a day
-                                // has passed since construction the interval goes to zero or
-                                // below, which Timer rejects. For example, twelve hours after
-                                // construction the difference is 12 hours and the interval is
-                                // twelve hours.
-                                TimeSpan difference = DateTimeOffset.Now - dateNow;
+                                // dateNow within the current day, so the timer runs out on the
+                                // next whole day after dateNow, with the timers the constructor
+                                // started. For example, twelve hours, or a day and twelve hours,
+                                // after construction the difference is 12 hours and the interval
+                                // is twelve hours.
+                                TimeSpan difference = TimeSpan.FromTicks((DateTimeOffset.Now - dateNow).Ticks % TimeSpan.TicksPerDay);
 
                                 if (VirtualTimers.ContainsKey(kv.Serial))
                                 {
-                                    // Replacing the dictionary entry leaves the previous timer
-                                    // running with its handler still attached, so the earlier
-                                    // instance is never stopped or disposed here.
+                                    // The previous timer, left stopped when its key expired, is
+                                    // disposed before its entry is replaced.
+                                    VirtualTimers[kv.Serial].Dispose();
                                     VirtualTimers[kv.Serial] = new Timer
                                     {
                                         Interval = TimeSpan.FromDays(1).TotalMilliseconds - difference.TotalMilliseconds,
@@ -1013,6 +1017,10 @@ public class Sandbox : RequestBroker
                                 VirtualTimers[kv.Serial].Elapsed += new ElapsedEventHandler(OnTime);
                                 Console.WriteLine(Enabled);
                             } 
+                            else
+                            {
+                                ErrorMessage(NotModified);
+                            }
                         }
                         else
                         {

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using System.Text.RegularExpressions;
 using KeyServerApi;
 using Newtonsoft.Json.Linq;
@@ -166,6 +167,11 @@ namespace ObleVel.Tests
 			Assert.Contains(RequestBroker.Enabled, Printed(() => broker.Enable(key)));
 			Assert.Contains("Current: True", Printed(() => broker.GetCurrent(key)));
 			Assert.Contains(RequestBroker.NotModified, Printed(() => broker.Enable(key)));
+
+			// Two days after the Sandbox started, a disabled key is enabled as on its first day.
+			typeof(Sandbox).GetField("dateNow", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, DateTimeOffset.Now.AddDays(-2));
+			broker.Disable(key);
+			Assert.Contains(RequestBroker.Enabled, Printed(() => broker.Enable(key)));
 		}
 
 		[Fact]
