@@ -225,9 +225,7 @@ namespace ObleVel
                 else { stringBuilder.AppendLine($"<{cap}> Quit"); }
             }
             if ( isSmall) { return heading + ": [ " + string.Join(" , ", inline) + " ]\r\n"; }
-            string r = stringBuilder.ToString();
-            stringBuilder.Clear();
-            return r;
+            return stringBuilder.ToString();
         }
         private static void Main()
         {

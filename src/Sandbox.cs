@@ -131,7 +131,7 @@ public class Sandbox : RequestBroker
                             Interval = TimeSpan.FromDays(1).TotalMilliseconds,
                             Enabled = true
                         });
-                        VirtualTimers[k.Serial].Elapsed += new ElapsedEventHandler(OnTime);
+                        VirtualTimers[k.Serial].Elapsed += OnTime;
                     }
                 }
             }
@@ -354,7 +354,7 @@ public class Sandbox : RequestBroker
                 Interval = TimeSpan.FromDays(1).TotalMilliseconds,
                 Enabled = true
             });
-            VirtualTimers[newCurrent.Serial].Elapsed += new ElapsedEventHandler(OnTime);
+            VirtualTimers[newCurrent.Serial].Elapsed += OnTime;
             
             db.Single(p => p.Serial == subscriptionCreateModify.Serial).Subscriptions.Add(newSubscriptions);
             ConsoleTools.PrintKeyView(null, newCurrent);
@@ -521,7 +521,6 @@ public class Sandbox : RequestBroker
 
     public bool GetProduct(Guid serial)
     {
-        var result = false;
         if (PermitRequest())
         {
             if (db.Any(p => p.Serial == serial))
@@ -534,7 +533,7 @@ public class Sandbox : RequestBroker
             ErrorMessage(NoProductFound);
         }
 
-        return result;
+        return false;
     }
 
     public void GetProductList()
@@ -883,11 +882,10 @@ public class Sandbox : RequestBroker
             bool containsKey = false;
             foreach (var p in db)
             {
-                // These placeholder instances are never added to db, so removing a placeholder can
-                // only fail harmlessly.
-                SubscriptionView kSub = new();
                 foreach (var s in p.Subscriptions)
                 {
+                    // This placeholder is never added to db, so removing it can only fail
+                    // harmlessly.
                     KeyView kKey = new();
                     foreach (var k in s.Keys)
                     {
@@ -1014,7 +1012,7 @@ public class Sandbox : RequestBroker
                                         Interval = TimeSpan.FromDays(1).TotalMilliseconds - difference.TotalMilliseconds,
                                         Enabled = true
                                     });
-                                VirtualTimers[kv.Serial].Elapsed += new ElapsedEventHandler(OnTime);
+                                VirtualTimers[kv.Serial].Elapsed += OnTime;
                                 Console.WriteLine(Enabled);
                             } 
                             else
