@@ -212,7 +212,7 @@ namespace ObleVel
             else
             {
                 if (heading.Length != 0) { stringBuilder.AppendLine($"{heading}:"); }
-                foreach (KeyValuePair<int, string> keyArr in options) { stringBuilder.AppendLine($"<{keyArr.Key}> {keyArr.Value}"); }
+                foreach (KeyValuePair<int, string> item in options) { stringBuilder.AppendLine($"<{item.Key}> {item.Value}"); }
             }
             int cap = options.Count;
             if (addBack) {

@@ -318,7 +318,7 @@ public class Sandbox : RequestBroker
 
             // The subscription copies the key's fields but has no Serial of its own. Subscriptions
             // are therefore found through their keys' serials everywhere else.
-            SubscriptionView newSubscriptions = new()
+            SubscriptionView newSubscription = new()
             {
                 Action = newCurrent.Action, Frequency = newCurrent.Frequency, Name = newCurrent.Name,
                 Created = newCurrent.Created, CallbackOnModify = newCurrent.CallbackOnModify,
@@ -331,7 +331,7 @@ public class Sandbox : RequestBroker
                 {
                     var jsonJObject = (JObject?)subscriptionCreateModify.Custom;
                     newCurrent.Custom = jsonJObject.ToString();
-                    newSubscriptions.Custom = newCurrent.Custom;
+                    newSubscription.Custom = newCurrent.Custom;
                 }
                 catch
                 {
@@ -343,12 +343,12 @@ public class Sandbox : RequestBroker
             if (subscriptionCreateModify.CallbackUrl != null)
             {
                 newCurrent.CallbackUrl = subscriptionCreateModify.CallbackUrl;
-                newSubscriptions.CallbackUrl = newCurrent.CallbackUrl;
+                newSubscription.CallbackUrl = newCurrent.CallbackUrl;
             }
 
             // The timer is registered before the subscription is attached to the product, and it
             // starts ticking regardless of StartFrom.
-            newSubscriptions.Keys.Add(newCurrent);
+            newSubscription.Keys.Add(newCurrent);
             VirtualTimers.Add(newCurrent.Serial, new Timer
             {
                 Interval = TimeSpan.FromDays(1).TotalMilliseconds,
@@ -356,7 +356,7 @@ public class Sandbox : RequestBroker
             });
             VirtualTimers[newCurrent.Serial].Elapsed += OnTime;
             
-            db.Single(p => p.Serial == subscriptionCreateModify.Serial).Subscriptions.Add(newSubscriptions);
+            db.Single(p => p.Serial == subscriptionCreateModify.Serial).Subscriptions.Add(newSubscription);
             ConsoleTools.PrintKeyView(null, newCurrent);
         }
     }
@@ -760,9 +760,9 @@ public class Sandbox : RequestBroker
             if (db.Any(p => p.Serial == serial))
             {
                 var counter = 1;
-                foreach (var p in db.Single(p => p.Serial == serial).Subscriptions)
+                foreach (var s in db.Single(p => p.Serial == serial).Subscriptions)
                 {
-                    ConsoleTools.PrintSubscriptionView(counter, p, true); 
+                    ConsoleTools.PrintSubscriptionView(counter, s, true); 
                     counter++;
                 }
             }
