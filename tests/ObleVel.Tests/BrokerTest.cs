@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Text.RegularExpressions;
+using Xunit;
 
 namespace ObleVel.Tests
 {
@@ -41,6 +42,20 @@ namespace ObleVel.Tests
 		protected static Guid Serial(string printed, string label)
 		{
 			return Guid.Parse(Regex.Match(printed, $@"{label} (\S+)").Groups[1].Value);
+		}
+
+		/// <summary>
+		/// Disables the key and enables it again, each a second time to no effect, as both
+		/// backends do.
+		/// </summary>
+		protected void DisableAndEnableOnce(Guid key)
+		{
+			Assert.Contains(RequestBroker.Disabled, Printed(() => broker.Disable(key)));
+			Assert.Contains("Current: False", Printed(() => broker.GetCurrent(key)));
+			Assert.Contains(RequestBroker.NotModified, Printed(() => broker.Disable(key)));
+			Assert.Contains(RequestBroker.Enabled, Printed(() => broker.Enable(key)));
+			Assert.Contains("Current: True", Printed(() => broker.GetCurrent(key)));
+			Assert.Contains(RequestBroker.NotModified, Printed(() => broker.Enable(key)));
 		}
 	}
 }

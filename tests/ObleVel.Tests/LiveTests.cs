@@ -130,12 +130,7 @@ namespace ObleVel.Tests
 		public void DisableAndEnableAKeyOnce()
 		{
 			Guid key = CreateSubscription(CreateProduct());
-			Assert.Contains(RequestBroker.Disabled, Printed(() => broker.Disable(key)));
-			Assert.Contains("Current: False", Printed(() => broker.GetCurrent(key)));
-			Assert.Contains(RequestBroker.NotModified, Printed(() => broker.Disable(key)));
-			Assert.Contains(RequestBroker.Enabled, Printed(() => broker.Enable(key)));
-			Assert.Contains("Current: True", Printed(() => broker.GetCurrent(key)));
-			Assert.Contains(RequestBroker.NotModified, Printed(() => broker.Enable(key)));
+			DisableAndEnableOnce(key);
 		}
 
 		[Fact]

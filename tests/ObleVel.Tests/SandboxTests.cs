@@ -161,12 +161,7 @@ namespace ObleVel.Tests
 		public void DisableAndEnableAKeyOnce()
 		{
 			Guid key = Keys(Product("Pulp Fiction"))[1];
-			Assert.Contains(RequestBroker.Disabled, Printed(() => broker.Disable(key)));
-			Assert.Contains("Current: False", Printed(() => broker.GetCurrent(key)));
-			Assert.Contains(RequestBroker.NotModified, Printed(() => broker.Disable(key)));
-			Assert.Contains(RequestBroker.Enabled, Printed(() => broker.Enable(key)));
-			Assert.Contains("Current: True", Printed(() => broker.GetCurrent(key)));
-			Assert.Contains(RequestBroker.NotModified, Printed(() => broker.Enable(key)));
+			DisableAndEnableOnce(key);
 
 			// Two days after the Sandbox started, a disabled key is enabled as on its first day.
 			typeof(Sandbox).GetField("dateNow", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, DateTimeOffset.Now.AddDays(-2));
